@@ -4,7 +4,6 @@ using DalviRel.A.Enums;
 using DalviRel.A.Helpers;
 using DalviRel.I.Services.AppServices;
 using DalviRel.Servo;
-using DalviRel.Servo.AxisStatus;
 using MYLibrary.Bindings;
 using MYLibrary.Extensions;
 using MYLibrary.Functions;

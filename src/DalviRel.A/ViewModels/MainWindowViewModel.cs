@@ -10,10 +10,8 @@ using DalviRel.A.Enums;
 using DalviRel.A.Views;
 using DalviRel.I.Services.AppServices;
 using DalviRel.I.Services.DomainServices;
-using DalviRel.I.Services.Factories;
 using MYLibrary.ClassFeatures;
 using MYLibrary.Functions;
-using MYLibrary.Utils;
 using MYLibrary.Extensions;
 using MYLibrary.Localization;
 using DalviRel.I.BaseClasses;
@@ -25,11 +23,9 @@ using System.Configuration;
 using DalviRel.A.StateMachines;
 using System.Windows.Controls;
 using System.Windows;
-using DalviRel.I.Factories;
 using DalviRel.I;
 using NLog;
 using System.Windows.Threading;
-using ScottPlot.WPF;
 
 namespace DalviRel.A.ViewModels
 {

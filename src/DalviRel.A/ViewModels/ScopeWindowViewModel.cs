@@ -1,7 +1,6 @@
 using DalviRel.Servo;
 using NLog;
 using ScottPlot;
-using ScottPlot.Drawing;
 using ScottPlot.Plottable;
 using Stateless;
 using System;
