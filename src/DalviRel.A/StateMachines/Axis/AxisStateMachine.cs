@@ -175,6 +175,7 @@ namespace DalviRel.A.StateMachines
                 ;
 
             Configure(AxisStates.Halted)
+                .Ignore(AxisStateTriggers.Stable) // the end of a halted move keeps the axis halted
                 .Permit(AxisStateTriggers.Move, AxisStates.Moving)
                 .Permit(AxisStateTriggers.MotionRun, AxisStates.MotionRunning)
                 .Permit(AxisStateTriggers.Home, AxisStates.Homing)
