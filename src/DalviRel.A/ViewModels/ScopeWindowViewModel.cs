@@ -612,7 +612,7 @@ namespace DalviRel.A.ViewModels
                             stu = new SampleChannelStatusBlock()
                             {
                                 DataLen = ch.CurrentPara.GetDataLen(),
-                                DataType = Convert.ToUInt16((int)ch.CurrentPara.ParaType),
+                                DataType = Convert.ToUInt16((int)ch.CurrentPara.DataType),
                                 AxisId = ch.CurrentPara.ParaType == TraceParaType.AxisPara ? ch.CurrentPara.AxisId : (UInt16)0,
                                 Address = ch.CurrentPara.Address
                             }
