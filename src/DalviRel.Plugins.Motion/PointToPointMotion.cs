@@ -18,7 +18,7 @@ namespace DalviRel.Plugins.Motion.ISingleAxis
         private int axis_;
         private IMotionRecordingService recordingService_;
 
-        public string ClassGUID => "6B1F1C52-3C4E-4F7A-9D2B-PTP000000001";
+        public string ClassGUID => "6B1F1C52-3C4E-4F7A-9D2B-0A1B2C3D4E5F";
 
         public bool Running { get; private set; }
 

@@ -87,8 +87,6 @@ namespace DalviRel.Tests
         {
             public CompositeDisposable Disposables { get; } = new CompositeDisposable();
             public T Resolve<T>() => (T)(object)new IDeviceMotionPlugin[] { new PointToPointMotion() };
-            public T Resolve<T>(Autofac.Core.Parameter[] parameters) => Resolve<T>();
-            public object Resolve(Type registeredType) => throw new NotSupportedException();
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace DalviRel.A.Views
 
         ObservableCollection<CandidateView> Candidates { get; set; }
 
-        CandidateView CurrentSelection { get; set; }
+        CandidateView CurrentSelection { get; }
     }
 
     public interface IDeviceConnectionView : IView

@@ -14,30 +14,22 @@ namespace DalviRel.I.Services.AppServices
         CompositeDisposable Disposables { get; }
 
         T Resolve<T>();
-
-        T Resolve<T>(Autofac.Core.Parameter[] parameters);
-
-        object Resolve(Type registeredType);
     }
 
     /// <summary>The commands of the program by id.</summary>
     public interface ICommandManagerService
     {
-        RelayCommand this[string sID] { get; set; }
+        RelayCommand this[string sID] { get; }
 
         void AddNewItem(string sID, RelayCommand command);
-
-        RelayCommand QueryItem(string sID);
     }
 
     /// <summary>The context menus of the trees by id.</summary>
     public interface IContextMenuManagerService
     {
-        ContextMenu this[string sID] { get; set; }
+        ContextMenu this[string sID] { get; }
 
         void AddNewItem(string sID, ContextMenu menu);
-
-        ContextMenu QueryItem(string sID);
     }
 
     public interface IDispatcherService

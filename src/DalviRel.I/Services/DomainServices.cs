@@ -27,7 +27,6 @@ namespace DalviRel.I.Services.DomainServices
         void SaveConfig();
         void AddNewMotion(IDevice device);
         object GenerateSingleAxisMotionVM(IDevice device);
-        MotionRecordingHelper GetLastMotionRecord(string sInstanceID);
         void SaveLastMotionRecord();
         List<Task<Exception>> ReplayMotion(object motionRecordingHelper, Dispatcher dispatcher);
         /// <summary>The oscilloscope window of the controller, or null.</summary>
