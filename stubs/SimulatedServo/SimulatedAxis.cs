@@ -109,11 +109,36 @@ namespace DalviRel.Servo.Simulated
             HomeStatus = EnumAxisHomeStatus.Homing;
         }
 
+        /// <summary>
+        /// Brings a moving axis to rest at the set deceleration: it covers the braking distance v²/2d in the braking time v/d
+        /// (at v/2, as the profile runs at constant velocity). Without a deceleration it stops at once. Homing ends unfinished.
+        /// </summary>
+        public void Halt(double now)
+        {
+            double velocity = VelocityAt(now);
+            if (velocity == 0 || Deceleration <= 0)
+            {
+                Stop(now);
+                return;
+            }
+            double position = PositionAt(now), braking = Math.Sign(velocity) * velocity * velocity / (2 * Deceleration);
+            startPosition_ = position;
+            startTime_ = now;
+            endPosition_ = requestedTarget_ = Math.Max(-TravelLimit, Math.Min(TravelLimit, position + braking));
+            speed_ = Math.Abs(velocity) / 2;
+            AbortHoming();
+        }
+
         /// <summary>Stops where the axis is; homing ends unfinished.</summary>
         public void Stop(double now)
         {
             startPosition_ = endPosition_ = requestedTarget_ = PositionAt(now);
             startTime_ = now;
+            AbortHoming();
+        }
+
+        private void AbortHoming()
+        {
             if (homing_)
                 HomeStatus = EnumAxisHomeStatus.NotHomed;
             homing_ = false;

@@ -158,7 +158,7 @@ namespace DalviRel.Servo.Simulated
         public void AxisDisable(int axis) => OnAxis(axis, (a, now) => a.Disable(now));
         public void AxisReset(int axis) => OnAxis(axis, (a, now) => a.Reset());
         public void AxisHome(int axis) => OnAxis(axis, (a, now) => a.Home(now));
-        public void AxisHalt(int axis) => OnAxis(axis, (a, now) => a.Stop(now));
+        public void AxisHalt(int axis) => OnAxis(axis, (a, now) => a.Halt(now));
         public void AxisMoveStop(int axis) => OnAxis(axis, (a, now) => a.Stop(now));
         public void AxisMove(int axis, double target) => OnAxis(axis, (a, now) => a.MoveTo(target, now));
         public void AxisSetAcceleration(int axis, double value) => OnAxis(axis, (a, now) => a.Acceleration = value);
