@@ -1,4 +1,6 @@
 using DalviRel.A.Services;
+using DalviRel.I.BaseClasses;
+using DalviRel.I.Services.DomainServices;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -49,6 +51,49 @@ namespace DalviRel.Tests
 
             Assert.Same(machine, stateMachines.QueryItem("controller:0"));
             Assert.Null(new AxisStatusManagerService().QueryItem("controller:0"));
+        }
+    }
+
+    public class TreeAndListTests
+    {
+        private class Device : MYLibrary.ClassFeatures.IDistinguishable
+        {
+            public string InstanceID { get; set; }
+            public string Description => InstanceID;
+        }
+
+        [Fact]
+        public void TreesAreSearchedThroughEveryLevel()
+        {
+            var config = new ConfigTree { new ConfigTreeNode { InstanceID = "controller" } };
+            config[0].Children.Add(new ConfigTreeNode { InstanceID = "driver" });
+            Device controller = new Device { InstanceID = "controller" }, driver = new Device { InstanceID = "driver" };
+            var visual = new VisualTree { new VisualTreeNode { DeviceOrFunc = controller } };
+            visual[0].Children.Add(new VisualTreeNode { DeviceOrFunc = driver });
+
+            Assert.Same(config[0].Children[0], config.SearchNodeByInstanceID("driver"));
+            Assert.Null(config.SearchNodeByInstanceID("unknown"));
+            Assert.Same(visual[0].Children[0], visual.SearchNodeByDevice(driver));
+            Assert.Null(visual.SearchNodeByDevice(new Device { InstanceID = "driver" }));
+        }
+
+        [Fact]
+        public void SplitByDevIDKeepsEachDevicesEntriesInOrder()
+        {
+            var list = new MotionRecordingHelper
+            {
+                MotionGUIDs = { "m1", "m2", "m3" },
+                DeviceIDs = { "b", "a", "b" },
+                AxisIndexes = { "0", "1", "2" },
+                MotionConfigs = { "c1", "c2", "c3" }
+            };
+
+            var split = list.SplitByDevID();
+
+            Assert.Equal(new[] { "b", "a" }, split.Select(s => s.DeviceIDs.Distinct().Single()));
+            Assert.Equal(new[] { "m1", "m3" }, split[0].MotionGUIDs);
+            Assert.Equal(new[] { "0", "2" }, split[0].AxisIndexes);
+            Assert.Equal(new[] { "c2" }, split[1].MotionConfigs);
         }
     }
 }
