@@ -36,11 +36,15 @@ namespace ScottPlot
                 yAxis.Max - position.Y / ActualHeight * (yAxis.Max - yAxis.Min));
         }
 
-        private Point ToPixel(double x, double y, int xAxisIndex, int yAxisIndex)
+        private Point ToPixel(double x, double y, Axis xAxis, Axis yAxis)
         {
-            Axis xAxis = Plot.GetAxis(true, xAxisIndex), yAxis = Plot.GetAxis(false, yAxisIndex);
             return new Point((x - xAxis.Min) / (xAxis.Max - xAxis.Min) * ActualWidth,
                 ActualHeight - (y - yAxis.Min) / (yAxis.Max - yAxis.Min) * ActualHeight);
+        }
+
+        private static Brush BrushOf(SignalPlotXY signal)
+        {
+            return new SolidColorBrush(Color.FromArgb(signal.Color.A, signal.Color.R, signal.Color.G, signal.Color.B));
         }
 
         private FormattedText Text(string text, Brush brush, bool bold = false)
@@ -57,25 +61,26 @@ namespace ScottPlot
             var signals = plottables.OfType<SignalPlotXY>().Where(s => s.IsVisible).ToArray();
             foreach (var signal in signals)
             {
-                var brush = new SolidColorBrush(Color.FromArgb(signal.Color.A, signal.Color.R, signal.Color.G, signal.Color.B));
+                Axis xAxis = Plot.GetAxis(true, signal.XAxisIndex), yAxis = Plot.GetAxis(false, signal.YAxisIndex);
                 var geometry = new StreamGeometry();
                 using (var context = geometry.Open())
                 {
                     int last = Math.Min(signal.MaxRenderIndex, Math.Min(signal.Xs.Length, signal.Ys.Length) - 1);
                     for (int i = 0; i <= last; i++)
                     {
-                        Point point = ToPixel(signal.Xs[i], signal.Ys[i], signal.XAxisIndex, signal.YAxisIndex);
+                        Point point = ToPixel(signal.Xs[i], signal.Ys[i], xAxis, yAxis);
                         if (i == 0)
                             context.BeginFigure(point, false, false);
                         else
                             context.LineTo(point, true, false);
                     }
                 }
-                dc.DrawGeometry(null, new Pen(brush, 1), geometry);
+                dc.DrawGeometry(null, new Pen(BrushOf(signal), 1), geometry);
             }
             foreach (var crosshair in plottables.OfType<Crosshair>().Where(c => c.IsVisible))
             {
-                Point point = ToPixel(crosshair.X, crosshair.Y, crosshair.XAxisIndex, crosshair.YAxisIndex);
+                Point point = ToPixel(crosshair.X, crosshair.Y,
+                    Plot.GetAxis(true, crosshair.XAxisIndex), Plot.GetAxis(false, crosshair.YAxisIndex));
                 var pen = new Pen(Brushes.DarkGray, 1) { DashStyle = DashStyles.Dash };
                 dc.DrawLine(pen, new Point(point.X, 0), new Point(point.X, ActualHeight));
                 dc.DrawLine(pen, new Point(0, point.Y), new Point(ActualWidth, point.Y));
@@ -88,7 +93,7 @@ namespace ScottPlot
             {
                 foreach (var signal in signals)
                 {
-                    dc.DrawText(Text(signal.Label, new SolidColorBrush(Color.FromRgb(signal.Color.R, signal.Color.G, signal.Color.B))), new Point(6, y));
+                    dc.DrawText(Text(signal.Label, BrushOf(signal)), new Point(6, y));
                     y += 16;
                 }
             }
