@@ -128,13 +128,18 @@ namespace DalviRel.Servo.Simulated
             connection_.ExitWriteLock();
         }
 
+        private void EnsureConnected()
+        {
+            if (!Connected)
+                throw new InvalidOperationException($"{Description} is not connected!");
+        }
+
         /// <summary>Runs the call on the axis, after taking in what happened to it until now.</summary>
         private T OnAxis<T>(int axis, Func<SimulatedAxis, double, T> call)
         {
             lock (state_)
             {
-                if (!Connected)
-                    throw new InvalidOperationException($"{Description} is not connected!");
+                EnsureConnected();
                 if (axis < 0 || axis >= axes_.Length)
                     throw new ArgumentOutOfRangeException(nameof(axis), $"{Description} has no axis {axis}!");
                 double now = Now;
@@ -208,8 +213,7 @@ namespace DalviRel.Servo.Simulated
                 Thread.Sleep(1);
             lock (state_)
             {
-                if (!Connected)
-                    throw new InvalidOperationException($"{Description} is not connected!");
+                EnsureConnected();
                 double now = Now;
                 bool lost = now - sampleCursor_ > SampleBufferRecords * cycle;
                 if (lost)
