@@ -1,4 +1,5 @@
 using DalviRel.A.Services;
+using DalviRel.A.StateMachines;
 using DalviRel.A.ViewModels;
 using DalviRel.I.Services.AppServices;
 using DalviRel.I.Services.DomainServices;
@@ -77,6 +78,20 @@ namespace DalviRel.Tests
 
             Assert.Throws<InvalidOperationException>(() => motion.Run());
             Assert.Equal(EnumAxisStatus.ConditionError, controller.AxisGetStatus(1));
+        }
+    }
+
+    public class AxisStateMachineTests
+    {
+        [Fact]
+        public void TheEndOfAMoveIsIgnoredOnceTheAxisLeftMovingButMovesEndInEnabled()
+        {
+            var states = new AxisStateMachine().GetInfo().States.ToDictionary(s => s.UnderlyingState);
+
+            foreach (AxisStates left in new[] { AxisStates.Halted, AxisStates.InError, AxisStates.Unconnected })
+                Assert.Contains(AxisStateTriggers.Stable, states[left].IgnoredTriggers.Select(t => (AxisStateTriggers)t.Trigger.UnderlyingTrigger));
+            Assert.Equal(AxisStates.Enabled, states[AxisStates.Moving].FixedTransitions
+                .Single(t => (AxisStateTriggers)t.Trigger.UnderlyingTrigger == AxisStateTriggers.Stable).DestinationState.UnderlyingState);
         }
     }
 

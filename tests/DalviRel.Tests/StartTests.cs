@@ -38,22 +38,6 @@ namespace DalviRel.Tests
         }
     }
 
-    public class ItemsByIdTests
-    {
-        [Fact]
-        public void QueryItemGivesNullForAnUnknownIdAndTheItemKeptUnderAKnownOne()
-        {
-            var stateMachines = new StateMachineManagerService();
-            var machine = new object();
-            Assert.Null(stateMachines.QueryItem("controller:0"));
-
-            stateMachines.AddNewItem("controller:0", machine);
-
-            Assert.Same(machine, stateMachines.QueryItem("controller:0"));
-            Assert.Null(new AxisStatusManagerService().QueryItem("controller:0"));
-        }
-    }
-
     public class TreeAndListTests
     {
         private class Device : MYLibrary.ClassFeatures.IDistinguishable

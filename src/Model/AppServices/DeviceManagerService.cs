@@ -180,6 +180,7 @@ namespace DalviRel.A.Services.AppServices
         {
             devTypeCurrent_ = (EnumDeviceType)iEnumDeviceType;
             deviceCurrent_ = deviceParent;
+            devTreeNodeCurrent_ = null; // set again only when the dialog adds a device
             // --------- 设备选择&配置 -----------
             configVMCurrent_ = objectManagerService_.Resolve<ISelectAndConfigViewModel>();
             configVMCurrent_.Candidates = new ObservableCollection<CandidateView>();

@@ -128,6 +128,7 @@ namespace DalviRel.A.StateMachines
         {
             Configure(AxisStates.Unconnected)
                 //auto connect state while in the virtual mode
+                .Ignore(AxisStateTriggers.Stable) // the end of a move stopped by a disconnect
                 .Permit(AxisStateTriggers.Error, AxisStates.InError)
                 .Permit(AxisStateTriggers.Connect, AxisStates.Disabled)
                 ;
@@ -170,6 +171,7 @@ namespace DalviRel.A.StateMachines
             Configure(AxisStates.InError)
                 .PermitReentry(AxisStateTriggers.Error) // permit the table is handled the event, 
                                                 // but the machine will keep the state in original state
+                .Ignore(AxisStateTriggers.Stable) // the end of a move that ran into an error
                 .Permit(AxisStateTriggers.ClearError, AxisStates.Disabled)
                 .Permit(AxisStateTriggers.Disconnect, AxisStates.Unconnected)
                 ;
