@@ -134,6 +134,7 @@ namespace DalviRel.A.ViewModels
                         AxisPosition = controller_.Connected ? controller_.AxisGetFPosition(i) : 0,
                     });
                 status = axisStatusManager.QueryItem(axisInstanceId);
+                ((AxisStatus)status).AxisSelectedForMotion = false; // a reused status is not taken by the new motion list
 
                 var stateMachineManager = objectManagerService_.Resolve<IStateMachineManagerService>();
                 var stateMachine = stateMachineManager.QueryItem(axisInstanceId);

@@ -457,13 +457,13 @@ namespace DalviRel.A.ViewModels
 
         private Task ReplayMotion()
         {
+            Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog(); // shown on the UI thread, as the shell's dialog needs
+            bool bFileChosen = dialog.ShowDialog() == true;
             return Task.Run(() =>
             {
                 try
                 {
-                    Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog();
-
-                    if (dialog.ShowDialog() == true)
+                    if (bFileChosen)
                     {
                         motionRecordingService_.Load(dialog.FileName);
 

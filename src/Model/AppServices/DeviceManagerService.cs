@@ -623,7 +623,8 @@ namespace DalviRel.A.Services.AppServices
             foreach (KeyValuePair<string, AxisControllerCollectionViewModel> item in dictControllerAxisCollections_)
             {
                 sInstanceID = item.Key;
-                SaveSpecificMotionList(sInstanceID);
+                if (item.Value.AxisesList.Count > 0) // a list is restored only at a connect, so it is saved only while it has its axes
+                    SaveSpecificMotionList(sInstanceID);
             }
             SaveSpecificMotionList(null);
         }

@@ -119,7 +119,7 @@ namespace DalviRel.A.ViewModels
             var listTasks = new List<Task<Exception>>();
             foreach (var sing in this.SingleAxisMotions)
             {
-                if (sing.SelectedAxisController != null)
+                if (sing.SelectedAxisController != null && sing.SelectedMotion != null)
                 {
                     if (sing.SelectedAxisController.StateMachine.CanFire(AxisStateTriggers.MotionRun))
                     {
@@ -132,6 +132,9 @@ namespace DalviRel.A.ViewModels
 
         public void RestoreMotionList(MotionRecordingHelper motionRecordingHelper, ref bool bResult, ref string sResult)
         {
+            foreach (var sing in this.SingleAxisMotions) // the cleared rows release their axes, as RemoveThisMotionCommand does
+                if (sing.SelectedAxisController != null)
+                    sing.SelectedAxisController.Status.AxisSelectedForMotion = false;
             this.SingleAxisMotions.Clear();
             bResult = true;
             var sMsgPrefix = MYLibrary.Localization.Multilingual.GetTranslation("Failed to restore motion list!");
