@@ -22,6 +22,7 @@ namespace DalviRel.Locale
                 ["Axis not found!"] = "找不到轴！",
                 ["Can't config a connected device!"] = "不能配置已连接的设备！",
                 ["Can't remove a connected device!"] = "不能删除已连接的设备！",
+                ["Choose an enabled trigger channel!"] = "请选择一个已启用的触发通道！",
                 ["Configure"] = "配置",
                 ["Controller not found!"] = "找不到控制器！",
                 ["Expired Count set to "] = "过期点数设为 ",

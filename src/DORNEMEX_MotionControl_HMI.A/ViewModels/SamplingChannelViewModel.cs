@@ -465,7 +465,7 @@ namespace DalviRel.A.ViewModels
                 }
             }
 
-            Array.Sort(dataCoupleX_, dataCoupleY_);
+            Array.Sort(dataCoupleX_, dataCoupleY_, 0, iNextCoupleDataIndex_);
             VMScope.PlotCouple.Plot.AxisAuto();
             VMScope.PlotCouple.Refresh(); 
         }

@@ -66,6 +66,8 @@ namespace DalviRel.A.Enums
 
     public enum EnumTriggerEdge
     {
+        Rising,
+        Falling
     }
 
     /// <summary>The operations of IMessageService messages; none for plain data.</summary>

@@ -396,6 +396,9 @@ namespace DalviRel.A.ViewModels
             this.SamplingMethods = new ObservableCollection<EnumSamplingMethod>();
             foreach (var s in Enum.GetNames(typeof(EnumSamplingMethod)))
                 this.SamplingMethods.Add(s.ToEnum<EnumSamplingMethod>());
+            this.TriggerEdges = new ObservableCollection<EnumTriggerEdge>();
+            foreach (var s in Enum.GetNames(typeof(EnumTriggerEdge)))
+                this.TriggerEdges.Add(s.ToEnum<EnumTriggerEdge>());
 
             this.TimeUnitsSamplingPeriod = new ObservableCollection<ComboBoxItemHelper<EnumTimeUnit>>();
             this.TimeUnitsSamplingTime = new ObservableCollection<ComboBoxItemHelper<EnumTimeUnit>>();
@@ -684,6 +687,13 @@ namespace DalviRel.A.ViewModels
                     }
                 }
 
+                // With Trigger, no record is published before the trigger fires on TriggerChannel, and uiTotalSamplingPointCount records end the sampling
+                bool bTriggerMethod = SamplingMethod == EnumSamplingMethod.Trigger;
+                int iTriggerIndex = SamplingChannels.Where(ch => ch.ChannelEnabled).ToList().IndexOf(TriggerChannel);
+                if (bTriggerMethod && iTriggerIndex < 0)
+                    throw new Exception(MYLibrary.Localization.Multilingual.GetTranslation("Choose an enabled trigger channel!"));
+                bool bArmed = false, bTriggered = !bTriggerMethod;
+
                 if (lstChParas.Count > 0)
                 {
                     UInt64 uiRecordedSamplingPointCount = 0;
@@ -699,13 +709,22 @@ namespace DalviRel.A.ViewModels
                         bool bInvalidData;
                         var dataValue = ControllerDataParser.ParseSamplingData(lstChParas, ref stat, out recordCnt, out bInvalidData);
 
-                        if (bInvalidData)
+                        if (bInvalidData && bTriggered)
                         {
                             SendSomeInvalidData(lstChParas);
                         }
                         
                         for (int i = 0; i<recordCnt;i++)
                         {
+                            if (!bTriggered)
+                            {
+                                double dValue = Convert.ToDouble(dataValue[iTriggerIndex][i]);
+                                bool bRising = SelectedTriggerEdge == EnumTriggerEdge.Rising;
+                                bTriggered = bArmed && (bRising ? dValue >= TriggerLevel : dValue <= TriggerLevel);
+                                bArmed = bArmed || (bRising ? dValue <= PreTriggerLevel : dValue >= PreTriggerLevel);
+                                if (!bTriggered)
+                                    continue;
+                            }
                             _TimeStamp++;
                             foreach (var ch in dataValue)
                             {
@@ -713,8 +732,13 @@ namespace DalviRel.A.ViewModels
 
                                 messageService_.Communicate(Convert.ToUInt64(SamplingPeriod* _TimeStamp), device_.InstanceID, lstChParas[index].Info, null, ch.Value[i]);
                             }
+                            if (bTriggerMethod && ++uiRecordedSamplingPointCount >= uiTotalSamplingPointCount)
+                            {
+                                if (StateMachine.CanFire(ScopeStateTriggers.PrepareStop))
+                                    StateMachine.Fire(ScopeStateTriggers.PrepareStop); // ends by itself, as after Stop
+                                break;
+                            }
                         }
-                        uiRecordedSamplingPointCount += Convert.ToUInt64(recordCnt);
                     }
                 }
                 return;
