@@ -692,7 +692,7 @@ namespace DalviRel.A.ViewModels
                 int iTriggerIndex = SamplingChannels.Where(ch => ch.ChannelEnabled).ToList().IndexOf(TriggerChannel);
                 if (bTriggerMethod && iTriggerIndex < 0)
                     throw new Exception(MYLibrary.Localization.Multilingual.GetTranslation("Choose an enabled trigger channel!"));
-                bool bArmed = false, bTriggered = !bTriggerMethod;
+                bool bArmed = false, bTriggered = !bTriggerMethod, bRising = SelectedTriggerEdge == EnumTriggerEdge.Rising;
 
                 if (lstChParas.Count > 0)
                 {
@@ -719,7 +719,6 @@ namespace DalviRel.A.ViewModels
                             if (!bTriggered)
                             {
                                 double dValue = Convert.ToDouble(dataValue[iTriggerIndex][i]);
-                                bool bRising = SelectedTriggerEdge == EnumTriggerEdge.Rising;
                                 bTriggered = bArmed && (bRising ? dValue >= TriggerLevel : dValue <= TriggerLevel);
                                 bArmed = bArmed || (bRising ? dValue <= PreTriggerLevel : dValue >= PreTriggerLevel);
                                 if (!bTriggered)

@@ -40,8 +40,10 @@ namespace DalviRel.A.Views
                 element = element is Visual ? VisualTreeHelper.GetParent(element) : LogicalTreeHelper.GetParent(element);
             if (element is TreeViewItem item)
             {
-                item.IsSelected = true;
-                ViewModel.SelectedSysDevConfig = item.DataContext as VisualTreeNode;
+                if (item.IsSelected)
+                    ViewModel.SelectedSysDevConfig = item.DataContext as VisualTreeNode;
+                else
+                    item.IsSelected = true; // SysTree_SelectedItemChanged hands it over
             }
             else if (element == sender) // not a click in a node's context menu, whose route also passes here
             {
