@@ -70,12 +70,22 @@ namespace DalviRel.A
 
 
             List<Assembly> assemblies = new List<Assembly> { assemblyA };
-            assemblies.Add(assemblyP);
+            if (!assemblies.Contains(assemblyP)) // the default start hands in the executing assembly again
+                assemblies.Add(assemblyP);
             List<string> allFileList = GatherAllDlls();
             foreach (string file in allFileList)
             {
-                Assembly assemblyTemp = Assembly.LoadFrom(file);
-                assemblies.Add(assemblyTemp);
+                Assembly assemblyTemp;
+                try
+                {
+                    assemblyTemp = Assembly.LoadFrom(file);
+                }
+                catch (BadImageFormatException) // a native DLL holds no types to register
+                {
+                    continue;
+                }
+                if (!assemblies.Contains(assemblyTemp)) // the same assembly in two folders is loaded once
+                    assemblies.Add(assemblyTemp);
             }
 
 
