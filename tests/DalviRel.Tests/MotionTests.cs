@@ -93,6 +93,16 @@ namespace DalviRel.Tests
             Assert.Equal(AxisStates.Enabled, states[AxisStates.Moving].FixedTransitions
                 .Single(t => (AxisStateTriggers)t.Trigger.UnderlyingTrigger == AxisStateTriggers.Stable).DestinationState.UnderlyingState);
         }
+
+        [Fact]
+        public void ADisconnectWhileTheAxisMovesRunsAMotionOrHomesLeavesItUnconnected()
+        {
+            var states = new AxisStateMachine().GetInfo().States.ToDictionary(s => s.UnderlyingState);
+
+            foreach (AxisStates busy in new[] { AxisStates.Moving, AxisStates.MotionRunning, AxisStates.Homing })
+                Assert.Equal(AxisStates.Unconnected, states[busy].FixedTransitions
+                    .Single(t => (AxisStateTriggers)t.Trigger.UnderlyingTrigger == AxisStateTriggers.Disconnect).DestinationState.UnderlyingState);
+        }
     }
 
     public class SingleAxisMotionViewModelTests

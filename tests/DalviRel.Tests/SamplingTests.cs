@@ -1,3 +1,4 @@
+using DalviRel.A.StateMachines;
 using DalviRel.Servo;
 using DalviRel.Servo.Simulated;
 using Newtonsoft.Json;
@@ -41,6 +42,22 @@ namespace DalviRel.Tests
             Assert.Equal((float)positions.Last(), (float)Values("RPosition").Last());
             Assert.Equal((int)Math.Round(positions.Last() * 1000), (int)Values("EncoderCounts").Last());
             Assert.All(Values("Status"), v => Assert.Equal((ushort)EnumAxisStatus.Motion, (ushort)v));
+        }
+
+        [Fact]
+        public void TheScopeStateMachineIsMadeWhereItsGraphCannotBeWritten()
+        {
+            // a folder in the graph file's place stands for an install folder that the user cannot write to
+            string graph = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"StateMachines\ScopeStateMachine.dot");
+            Directory.CreateDirectory(graph);
+            try
+            {
+                Assert.Equal(ScopeStates.Init, new ScopeStateMachine().State);
+            }
+            finally
+            {
+                Directory.Delete(graph);
+            }
         }
     }
 }

@@ -23,6 +23,7 @@ namespace DalviRel.A.StateMachines
         }
 
        NLog.Logger logger_ = NLog.LogManager.GetLogger("ScopeStateMachine");
+       static bool bGraphSaved_ = false;
         public ScopeStateMachine():base(ScopeStates.Init)
         {
             //Scope State Machine
@@ -49,8 +50,19 @@ namespace DalviRel.A.StateMachines
 
             this.OnTransitioned(t => logger_.Info($"Scope state Machine transitioned from {t.Source} -> {t.Destination} [{t.Trigger}]"));
             string f = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"StateMachines\ScopeStateMachine.dot");
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(f));
-            System.IO.File.WriteAllText(f, UmlDotGraph.Format(this.GetInfo()));
+            if (!bGraphSaved_) // the graph is the same for every machine: written once a run
+            {
+                bGraphSaved_ = true;
+                try
+                {
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(f));
+                    System.IO.File.WriteAllText(f, UmlDotGraph.Format(this.GetInfo()));
+                }
+                catch (Exception ex) // a folder the user cannot write to: the machine works without its graph
+                {
+                    logger_.Warn(ex.Message);
+                }
+            }
         }
     }
 }

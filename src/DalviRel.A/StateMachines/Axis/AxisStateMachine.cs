@@ -102,6 +102,7 @@ namespace DalviRel.A.StateMachines
         #region Private Fields
 
         private NLog.Logger logger_ = LogManager.GetLogger("AxisStateMachine");
+        private static bool bGraphSaved_ = false;
 
         #endregion Private Fields
 
@@ -154,18 +155,21 @@ namespace DalviRel.A.StateMachines
                 .Permit(AxisStateTriggers.Stable, AxisStates.Enabled) 
                 .Permit(AxisStateTriggers.Halt, AxisStates.Halted)
                 .Permit(AxisStateTriggers.Error, AxisStates.InError)
+                .Permit(AxisStateTriggers.Disconnect, AxisStates.Unconnected)
                 ;
 
             Configure(AxisStates.MotionRunning)
                 .Permit(AxisStateTriggers.Stable, AxisStates.Enabled)
                 .Permit(AxisStateTriggers.MotionHalt, AxisStates.Halted)
                 .Permit(AxisStateTriggers.Error, AxisStates.InError)
+                .Permit(AxisStateTriggers.Disconnect, AxisStates.Unconnected)
                 ;
 
             Configure(AxisStates.Homing)
                 .Permit(AxisStateTriggers.Stable, AxisStates.Enabled)
                 .Permit(AxisStateTriggers.Halt, AxisStates.Halted)
                 .Permit(AxisStateTriggers.Error, AxisStates.InError)
+                .Permit(AxisStateTriggers.Disconnect, AxisStates.Unconnected)
                 ;
 
             Configure(AxisStates.InError)
@@ -204,8 +208,19 @@ namespace DalviRel.A.StateMachines
 
             string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"StateMachines\AxisStateMachine.dot");
             // save the graph topology of the state machine
-            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
-            File.WriteAllText(fileName, UmlDotGraph.Format(this.GetInfo()));
+            if (!bGraphSaved_) // the graph is the same for every machine: written once a run
+            {
+                bGraphSaved_ = true;
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+                    File.WriteAllText(fileName, UmlDotGraph.Format(this.GetInfo()));
+                }
+                catch (Exception ex) // a folder the user cannot write to: the machine works without its graph
+                {
+                    logger_.Warn(ex.Message);
+                }
+            }
         }
         
         #endregion Public Constructors

@@ -50,6 +50,7 @@ namespace DalviRel.A.StateMachines
         #region Private Fields
 
         private NLog.Logger logger_ = LogManager.GetLogger("DeviceConfigTreeStateMachine");
+        private static bool bGraphSaved_ = false;
 
         #endregion Private Fields
 
@@ -137,8 +138,19 @@ namespace DalviRel.A.StateMachines
 
             string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"StateMachines\DeviceConfigTreeStateMachine.dot");
             // save the graph topology of the state machine
-            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
-            File.WriteAllText(fileName, UmlDotGraph.Format(this.GetInfo()));
+            if (!bGraphSaved_) // the graph is the same for every machine: written once a run
+            {
+                bGraphSaved_ = true;
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+                    File.WriteAllText(fileName, UmlDotGraph.Format(this.GetInfo()));
+                }
+                catch (Exception ex) // a folder the user cannot write to: the machine works without its graph
+                {
+                    logger_.Warn(ex.Message);
+                }
+            }
         }
     }
 }
