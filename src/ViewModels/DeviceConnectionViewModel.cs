@@ -52,6 +52,8 @@ namespace DalviRel.A.ViewModels
                     catch (Exception ex)
                     {
                         logger_.Error(ex.ToString());
+                        if (device_.Connected) // the extra action failed: a failed connection leaves no device connected
+                            device_.Disconnect();
                         StateMachine.Fire(DeviceStateTriggers.ConnectFail);
                     }
                 });

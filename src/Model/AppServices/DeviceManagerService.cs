@@ -134,6 +134,7 @@ namespace DalviRel.A.Services.AppServices
                         device = AddOneDeviceFromConfig(node_i);
                         foreach (ConfigTreeNode child_i in node_i.Children)
                         {
+                            deviceCurrent_ = device; // each child goes under its controller, not under the child before it
                             AddOneDeviceFromConfig(child_i);
                         }
                     }
@@ -429,7 +430,7 @@ namespace DalviRel.A.Services.AppServices
             }
             else
             {
-                throw new NotSupportedException();
+                connectionAc = null; // a device without axes has nothing to do after it connects
             }
             return connectionAc;
         }
@@ -462,7 +463,7 @@ namespace DalviRel.A.Services.AppServices
             }
             else
             {
-                throw new NotSupportedException();
+                disconnectionAc = null; // nor before it disconnects
             }
             return disconnectionAc;
         }
@@ -502,6 +503,8 @@ namespace DalviRel.A.Services.AppServices
             {
                 if (node_i.DeviceOrFunc is IServoController)
                     servoControllers.Add(node_i.DeviceOrFunc as IServoController);
+                else if (node_i.DeviceOrFunc is IServoDriver)
+                    servoDrivers.Add(node_i.DeviceOrFunc as IServoDriver);
                 Tuple<List<IServoController>, List<IServoDriver>> tuple = IterateAllDevices(node_i.Children);
                 servoControllers.AddRange(tuple.Item1);
                 servoDrivers.AddRange(tuple.Item2);
@@ -658,7 +661,7 @@ namespace DalviRel.A.Services.AppServices
                 Directory.CreateDirectory(Path.GetDirectoryName(MotionListFile_));
                 if (File.Exists(MotionListFile_))
                 {
-                    File.Move(MotionListFile_, MotionListFile_.Replace(".json", $"{DateTime.Now.ToString("yyyyMMddHHmmss")}.json"));
+                    File.Copy(MotionListFile_, MotionListFile_.Replace(".json", $"{DateTime.Now.ToString("yyyyMMddHHmmss")}.json"), true); // a save in the same second replaces that second's backup
                 }
                 File.WriteAllText(MotionListFile_, strJson);
             }
