@@ -44,10 +44,9 @@ namespace DalviRel.A.ViewModels
         {
             AbortMonitor();
 
+            RunningMonitor = true; // set before the thread runs, so that an abort that comes first is not undone
             tMonitorAxis_ = new Thread(() =>
             {
-                RunningMonitor = true;
-
                 MonitorEvent_.Set();
 
                 while (RunningMonitor)
