@@ -40,6 +40,8 @@ namespace DalviRel.A.ViewModels
         private double[] dataFFTY_ = null;
         private double[] dataCoupleX_ = null;
         private double[] dataCoupleY_ = null;
+        private double[] dataCouplePlotX_ = null; // the couple window sorted by X, as the plot takes it
+        private double[] dataCouplePlotY_ = null;
         private List<double> lstTimeStatistics_ = null;
         private List<double> lstDataStatistics_ = null;
         private int iNextDataIndex_ = 0;
@@ -169,11 +171,13 @@ namespace DalviRel.A.ViewModels
 
             dataCoupleX_ = new double[ExpiredCount_];
             dataCoupleY_ = new double[ExpiredCount_];
+            dataCouplePlotX_ = new double[ExpiredCount_];
+            dataCouplePlotY_ = new double[ExpiredCount_];
             if (CoupleSeries != null)
             {
                 VMScope.PlotCouple.Plot.Remove(CoupleSeries);
             }
-            CoupleSeries = VMScope.PlotCouple.Plot.AddSignalXY(dataCoupleX_, dataCoupleY_, CurrentColor == null ? null : CurrentColor.Color, CurrentPara.Info);
+            CoupleSeries = VMScope.PlotCouple.Plot.AddSignalXY(dataCouplePlotX_, dataCouplePlotY_, CurrentColor == null ? null : CurrentColor.Color, CurrentPara.Info);
 
             SignalPlotXY[] arraySeries = { Series, FFTSeries, CoupleSeries };
             foreach (SignalPlotXY item in arraySeries)
@@ -409,10 +413,11 @@ namespace DalviRel.A.ViewModels
                 VMScope.PlotFFT.Plot.AxisAuto();
                 VMScope.PlotFFT.Refresh();
 
-                Maximum = lstDataStatistics_.Max();
-                Minimum = lstDataStatistics_.Min();
-                Average = lstDataStatistics_.Average();
-                Stdev = lstDataStatistics_.StandardDeviation();
+                var lstReceivedData = lstDataStatistics_.Where(d => !Double.IsNaN(d)).DefaultIfEmpty(double.NaN).ToList(); // a missed sample has no value
+                Maximum = lstReceivedData.Max();
+                Minimum = lstReceivedData.Min();
+                Average = lstReceivedData.Average();
+                Stdev = lstReceivedData.StandardDeviation();
             }
             #endregion
         }
@@ -465,7 +470,10 @@ namespace DalviRel.A.ViewModels
                 }
             }
 
-            Array.Sort(dataCoupleX_, dataCoupleY_, 0, iNextCoupleDataIndex_);
+            // the window keeps its samples in arrival order, so that the shift drops the oldest
+            Array.Copy(dataCoupleX_, dataCouplePlotX_, iNextCoupleDataIndex_);
+            Array.Copy(dataCoupleY_, dataCouplePlotY_, iNextCoupleDataIndex_);
+            Array.Sort(dataCouplePlotX_, dataCouplePlotY_, 0, iNextCoupleDataIndex_);
             VMScope.PlotCouple.Plot.AxisAuto();
             VMScope.PlotCouple.Refresh(); 
         }

@@ -493,12 +493,15 @@ namespace DalviRel.A.ViewModels
 
         private void RefreshStatus()
         {
-            if (this._LastTimeStamp != this._TimeStamp)
+            lock (this) // the start resets the counters on another thread
             {
-                this.TimeInfo = this._TimeStamp.ToString();
-                this.RealTimeSamplingRate = ((double)(this._TimeStamp - this._LastTimeStamp) / DateTime.Now.Subtract(this._StartTime).TotalSeconds).ToString();
-                this._StartTime = DateTime.Now;
-                this._LastTimeStamp = this._TimeStamp;
+                if (this._LastTimeStamp != this._TimeStamp)
+                {
+                    this.TimeInfo = this._TimeStamp.ToString();
+                    this.RealTimeSamplingRate = ((double)(this._TimeStamp - this._LastTimeStamp) / DateTime.Now.Subtract(this._StartTime).TotalSeconds).ToString();
+                    this._StartTime = DateTime.Now;
+                    this._LastTimeStamp = this._TimeStamp;
+                }
             }
         }
 
@@ -559,9 +562,12 @@ namespace DalviRel.A.ViewModels
                                 {
                                     StateMachine.Fire(ScopeStateTriggers.Start);
 
-                                    _StartTime = DateTime.Now;
-                                    _TimeStamp = 0;
-                                    _LastTimeStamp = 0;
+                                    lock (this)
+                                    {
+                                        _StartTime = DateTime.Now;
+                                        _TimeStamp = 0;
+                                        _LastTimeStamp = 0;
+                                    }
 
 
                                     // 在采样开始之前以确保参数正确
