@@ -121,21 +121,21 @@ namespace DalviRel.A.ViewModels
                     {
                         servo_.AxisHome(iAxis);
                         double timeOutValueInSeconds = 60;
-                        bool success = true;
+                        bool timedOut = true;
 
                         DateTime startDateTime = DateTime.Now;
 
-                        EnumAxisHomeStatus eMotion;
+                        EnumAxisHomeStatus eHomeStatus;
                         while (DateTime.Now.Subtract(startDateTime).TotalSeconds < timeOutValueInSeconds)
                         {
-                            eMotion = servo_.AxisGetHomeStatus(iAxis);
-                            if (eMotion == EnumAxisHomeStatus.Completed)
+                            eHomeStatus = servo_.AxisGetHomeStatus(iAxis);
+                            if (eHomeStatus == EnumAxisHomeStatus.Completed)
                             {
-                                success = false;
+                                timedOut = false;
                                 break;
                             }
                         }
-                        if (success)
+                        if (timedOut)
                             throw new Exception($"Servo can't finish homing in {timeOutValueInSeconds} s! {iAxis}");
                     }
                     StateMachine.Fire(AxisStateTriggers.Stable);
@@ -180,7 +180,7 @@ namespace DalviRel.A.ViewModels
                         servo_.AxisMoveStop(iAxis);
                         servo_.AxisMove(iAxis, TargetPosition);
                         double timeOutValueInSeconds = 60;
-                        bool success = true;
+                        bool timedOut = true;
 
                         DateTime startDateTime = DateTime.Now;
 
@@ -190,14 +190,14 @@ namespace DalviRel.A.ViewModels
                             eMotion = servo_.AxisGetStatus(iAxis);
                             if ((eMotion & EnumAxisStatus.Motion) == 0)
                             {
-                                success = false;
+                                timedOut = false;
                                 break;
                             }
 
                             Thread.Sleep(1);
                         }
 
-                        if (success)
+                        if (timedOut)
                             throw new Exception($"Servo can't finish move in {timeOutValueInSeconds} s! {iAxis} -> Target: {TargetPosition}");
 
                     }

@@ -249,8 +249,8 @@ namespace DalviRel.A.ViewModels
                         return;
                     }
                     MainLogger.Info("Remove device " + SelectedSysDevConfig.DeviceOrFunc.Description);
-                    IStateMachineManagerService IStateMachineManager = objectManagerService_.Resolve<IStateMachineManagerService>();
-                    var tDev = IStateMachineManager.QueryItem(SelectedSysDevConfig.DeviceOrFunc.InstanceID);
+                    IStateMachineManagerService stateMachineManager = objectManagerService_.Resolve<IStateMachineManagerService>();
+                    var tDev = stateMachineManager.QueryItem(SelectedSysDevConfig.DeviceOrFunc.InstanceID);
                     if (SelectedSysDevConfig.DeviceOrFunc != null && tDev != null && ((DeviceStateMachine)tDev).IsInState(DeviceStates.Connected))
                     {
                         throw new Exception(MYLibrary.Localization.Multilingual.GetTranslation("Can't remove a connected device!"));

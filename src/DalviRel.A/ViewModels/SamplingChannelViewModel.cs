@@ -200,12 +200,12 @@ namespace DalviRel.A.ViewModels
         private IDisposable disRecord_ = null;
         private IDisposable disCouple_ = null;
 
-        public SamplingChannelViewModel(ScopeWindowViewModel scopeWindowViewModel, ISchedulerService schedulerService, IMessageService messageService, int sChannel, string sSourceName)
+        public SamplingChannelViewModel(ScopeWindowViewModel scopeWindowViewModel, ISchedulerService schedulerService, IMessageService messageService, int iChannel, string sSourceName)
         {
             VMScope = scopeWindowViewModel;
             schedulerService_ = schedulerService;
             messageService_ = messageService;
-            Channel = sChannel;
+            Channel = iChannel;
             sSourceName_ = sSourceName;
 
             AvailableParas = SharedFunctions.JsonClone(VMScope.AvailableParasLoaded);

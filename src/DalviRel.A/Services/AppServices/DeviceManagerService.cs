@@ -634,22 +634,22 @@ namespace DalviRel.A.Services.AppServices
         private void SaveSpecificMotionList(string sInstanceID)
         {
             List<string> listMotionGUIDs, listDeviceIDs, listAxisIndexes, listMotionConfigs;
-            SingleAxisMotionViewModel singleAxisMotionVM_ = null;
+            SingleAxisMotionViewModel singleAxisMotionVM = null;
             ResetMotionListFile(sInstanceID);
             if (!String.IsNullOrEmpty(sInstanceID))
             {
                 if (dictControllerAxisCollections_.ContainsKey(sInstanceID))
                 {
-                    singleAxisMotionVM_ = dictControllerAxisCollections_[sInstanceID].SingleAxisMotionVM;
+                    singleAxisMotionVM = dictControllerAxisCollections_[sInstanceID].SingleAxisMotionVM;
                 }
             }
             else
             {
-                singleAxisMotionVM_ = SingleAxisMotionViewModel_;
+                singleAxisMotionVM = SingleAxisMotionViewModel_;
             }
-            if (singleAxisMotionVM_ != null)
+            if (singleAxisMotionVM != null)
             {
-                singleAxisMotionVM_.ExtractMotionListAnyay(out listMotionGUIDs, out listDeviceIDs, out listAxisIndexes, out listMotionConfigs);
+                singleAxisMotionVM.ExtractMotionListAnyay(out listMotionGUIDs, out listDeviceIDs, out listAxisIndexes, out listMotionConfigs);
                 MotionRecordingHelper helper = new MotionRecordingHelper()
                 {
                     MotionGUIDs = new List<string>(listMotionGUIDs),
