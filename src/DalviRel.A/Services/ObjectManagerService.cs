@@ -25,20 +25,17 @@ namespace DalviRel.A.Services
 
         public T Resolve<T>()
         {
-            var theObject = BootStrapper.Resolve<T>();
-            return theObject;
+            return BootStrapper.Resolve<T>();
         }
 
         public T Resolve<T>(Autofac.Core.Parameter[] parameters)
         {
-            var theObject = BootStrapper.Resolve<T>(parameters);
-            return theObject;
+            return BootStrapper.Resolve<T>(parameters);
         }
 
         public  object Resolve(Type resigteredType)
         {
-            var theObject = BootStrapper.Resolve(resigteredType);
-            return theObject;
+            return BootStrapper.Resolve(resigteredType);
         }
     }
 }

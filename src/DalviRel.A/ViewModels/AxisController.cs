@@ -1,5 +1,4 @@
 using DalviRel.A.StateMachines;
-using DalviRel.Interfaces;
 using DalviRel.Servo;
 using MYLibrary.Bindings;
 using MYLibrary.Bindings.Commands;
@@ -97,7 +96,7 @@ namespace DalviRel.A.ViewModels
         {
             try
             {
-                using (((IDevice)servo_).GetLock())
+                using (servo_.GetLock())
                 {
                     servo_.AxisHalt(iAxis);
                 }
@@ -117,7 +116,7 @@ namespace DalviRel.A.ViewModels
             {
                 try
                 {
-                    using (((IDevice)servo_).GetLock())
+                    using (servo_.GetLock())
                     {
                         servo_.AxisHome(iAxis);
                         double timeOutValueInSeconds = 60;
@@ -155,7 +154,7 @@ namespace DalviRel.A.ViewModels
         {
             try
             {
-                using (((IDevice)servo_).GetLock())
+                using (servo_.GetLock())
                 {
                     servo_.AxisReset(iAxis);
                 }
@@ -175,7 +174,7 @@ namespace DalviRel.A.ViewModels
             {
                 try
                 {
-                    using (((IDevice)servo_).GetLock())
+                    using (servo_.GetLock())
                     {
                         servo_.AxisMoveStop(iAxis);
                         servo_.AxisMove(iAxis, TargetPosition);
@@ -218,7 +217,7 @@ namespace DalviRel.A.ViewModels
         {
             try
             {
-                using (((IDevice)servo_).GetLock())
+                using (servo_.GetLock())
                 {
                     servo_.AxisDisable(iAxis);
                 }
@@ -236,7 +235,7 @@ namespace DalviRel.A.ViewModels
         {
             try
             {
-                using (((IDevice)servo_).GetLock())
+                using (servo_.GetLock())
                 {
                     servo_.AxisEnable(iAxis);
                     servo_.AxisSetAcceleration(iAxis, 400d);

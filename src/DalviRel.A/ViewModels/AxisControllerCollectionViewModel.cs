@@ -156,10 +156,10 @@ namespace DalviRel.A.ViewModels
             ScopeVM = new ScopeWindowViewModel(this, objectManagerService_.Resolve<IScopeWindow>(),
                 objectManagerService_.Resolve<ISchedulerService>(), objectManagerService_.Resolve<IMessageService>(),
                 controller_, sample_channel_num, sample_interval, paraFilename);
-            SingleAxisMotionVM = (SingleAxisMotionViewModel)(object)objectManagerService_.Resolve<IDeviceManagerService>().GenerateSingleAxisMotionVM(controller_);
+            SingleAxisMotionVM = (SingleAxisMotionViewModel)objectManagerService_.Resolve<IDeviceManagerService>().GenerateSingleAxisMotionVM(controller_);
         }
 
-        public new void AbortMonitor()
+        public void AbortMonitor()
         {
             if (tMonitorAxis_ != null && tMonitorAxis_.IsAlive)
             {

@@ -481,9 +481,6 @@ namespace DalviRel.A.ViewModels
         private void Plot_MouseMove(object sender, MouseEventArgs e)
         {
             var plot = (WpfPlot)sender;
-            int gX = (int)e.MouseDevice.GetPosition(plot).X;
-            int gY = (int)e.MouseDevice.GetPosition(plot).Y;
-
             (double x, double y) = plot.GetMouseCoordinates();
             dictPlotCrosshair_[plot].X = x;
             dictPlotCrosshair_[plot].Y = y;
@@ -757,7 +754,6 @@ namespace DalviRel.A.ViewModels
         private void SendSomeInvalidData(List<ControllerTraceParaDef> lstChParas)
         {
             var count = 100;
-            var data = new Tuple<UInt64, string, string, string, object>[count];
             for (int i = 0; i < count; i++)
             {
                 _TimeStamp++;

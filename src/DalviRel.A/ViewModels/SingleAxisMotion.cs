@@ -75,7 +75,7 @@ namespace DalviRel.A.ViewModels
                     {
                         return true;
                     }
-                    return !this.SelectedMotion.Running; ;
+                    return !this.SelectedMotion.Running;
                 });
                 return RemoveThisMotionCommand_;
             }
@@ -130,7 +130,7 @@ namespace DalviRel.A.ViewModels
                                 this.logger_.Error(ex);
                                 return ex;
                             }
-                        }); ;
+                        });
                         await t;
                         if (t.Result != null)
                         {

@@ -103,7 +103,7 @@ namespace DalviRel.A.Services.AppServices
                 if (controller_i.ClassGUID == GUID)
                 {
                     enumDeviceType = EnumDeviceType.ServoController;
-                    device = controller_i.NewInstance() as IDevice;
+                    device = controller_i.NewInstance();
                     break;
                 }
             }
@@ -113,7 +113,7 @@ namespace DalviRel.A.Services.AppServices
                 if (driver_i.ClassGUID == GUID)
                 {
                     enumDeviceType = EnumDeviceType.ServoDriver;
-                    device = driver_i.NewInstance() as IDevice;
+                    device = driver_i.NewInstance();
                     break;
                 }
             }
@@ -400,7 +400,7 @@ namespace DalviRel.A.Services.AppServices
                     {
                         try
                         {
-                            (dictControllerAxisCollections_[device.InstanceID] as AxisControllerCollectionViewModel).RefreshAxisesList();
+                            dictControllerAxisCollections_[device.InstanceID].RefreshAxisesList();
                             MotionRecordingHelper helper = GetLastMotionRecord(device.InstanceID);
                             if (helper != null)
                             {
@@ -596,8 +596,7 @@ namespace DalviRel.A.Services.AppServices
             nodeMulti.Description = "MultiAxis";
             VisualMotionTree.Add(nodeMulti);
 
-            VisualTree visualTree = VisualMotionTree;
-            return visualTree;
+            return VisualMotionTree;
         }
         public MotionRecordingHelper GetLastMotionRecord(string sInstanceID)
         {
