@@ -180,7 +180,7 @@ namespace DalviRel.A.ViewModels
             {
                 try
                 {
-                    o.ObjectTransferPrePost = deviceManagerService_.AddNewDevice(SelectedSysDevConfig?.DeviceOrFunc, 1);
+                    o.ObjectTransferPrePost = deviceManagerService_.AddNewDevice(SelectedSysDevConfig?.DeviceOrFunc, (int)EnumDeviceType.ServoController);
                     o.GoToNextState = o.ObjectTransferPrePost != null;
                 }
                 catch (Exception ex)
@@ -203,7 +203,7 @@ namespace DalviRel.A.ViewModels
             {
                 try
                 {
-                    o.ObjectTransferPrePost = deviceManagerService_.AddNewDevice(SelectedSysDevConfig.DeviceOrFunc, 2);
+                    o.ObjectTransferPrePost = deviceManagerService_.AddNewDevice(SelectedSysDevConfig.DeviceOrFunc, (int)EnumDeviceType.ServoDriver);
                     o.GoToNextState = o.ObjectTransferPrePost != null;
                 }
                 catch (Exception ex)
