@@ -371,25 +371,25 @@ namespace DalviRel.A.ViewModels
             MenuItemViewModel mivController = new MenuItemViewModel { MenuItemName = EnumMenuItem.控制器.ToString() };
             mivView.MenuItems.Add(mivController);
             mivController.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.历史故障信息.ToString(), MenuItemClicked = MenuItemCommand });
-            MenuItemViewModel mivDriver1 = new MenuItemViewModel { MenuItemName = EnumMenuItem.驱动器.ToString() };
-            mivView.MenuItems.Add(mivDriver1);
-            mivDriver1.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.产品信息.ToString(), MenuItemClicked = MenuItemCommand });
-            mivDriver1.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.历史故障信息.ToString(), MenuItemClicked = MenuItemCommand });
+            MenuItemViewModel mivDriver = new MenuItemViewModel { MenuItemName = EnumMenuItem.驱动器.ToString() };
+            mivView.MenuItems.Add(mivDriver);
+            mivDriver.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.产品信息.ToString(), MenuItemClicked = MenuItemCommand });
+            mivDriver.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.历史故障信息.ToString(), MenuItemClicked = MenuItemCommand });
 
             MenuItemViewModel mivPara = new MenuItemViewModel { MenuItemName = EnumMenuItem.参数.ToString() };
             MenuItemViewModel mipController = new MenuItemViewModel { MenuItemName = EnumMenuItem.控制器.ToString() };
             mivPara.MenuItems.Add(mipController);
             mipController.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.Focus.ToString(), MenuItemClicked = MenuItemCommand });
             mipController.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.Gate.ToString() });
-            MenuItemViewModel mipDriver1 = new MenuItemViewModel { MenuItemName = EnumMenuItem.驱动器.ToString() };
-            mivPara.MenuItems.Add(mipDriver1);
-            mipDriver1.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.ADC参数.ToString(), MenuItemClicked = MenuItemCommand });
-            MenuItemViewModel mipServo1 = new MenuItemViewModel { MenuItemName = EnumMenuItem.伺服参数.ToString() };
-            mipDriver1.MenuItems.Add(mipServo1);
-            mipServo1.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.在线伺服参数.ToString(), MenuItemClicked = MenuItemCommand });
-            mipServo1.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.离线伺服参数.ToString(), MenuItemClicked = MenuItemCommand });
-            mipServo1.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.参数对比.ToString(), MenuItemClicked = MenuItemCommand });
-            mipDriver1.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.对象字典.ToString(), MenuItemClicked = MenuItemCommand });
+            MenuItemViewModel mipDriver = new MenuItemViewModel { MenuItemName = EnumMenuItem.驱动器.ToString() };
+            mivPara.MenuItems.Add(mipDriver);
+            mipDriver.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.ADC参数.ToString(), MenuItemClicked = MenuItemCommand });
+            MenuItemViewModel mipServo = new MenuItemViewModel { MenuItemName = EnumMenuItem.伺服参数.ToString() };
+            mipDriver.MenuItems.Add(mipServo);
+            mipServo.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.在线伺服参数.ToString(), MenuItemClicked = MenuItemCommand });
+            mipServo.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.离线伺服参数.ToString(), MenuItemClicked = MenuItemCommand });
+            mipServo.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.参数对比.ToString(), MenuItemClicked = MenuItemCommand });
+            mipDriver.MenuItems.Add(new MenuItemViewModel { MenuItemName = EnumMenuItem.对象字典.ToString(), MenuItemClicked = MenuItemCommand });
 
             MenuItemViewModel mivFeature = new MenuItemViewModel { MenuItemName = EnumMenuItem.功能.ToString() };
             mivFeature.MenuItems.Add(new MenuItemViewModel

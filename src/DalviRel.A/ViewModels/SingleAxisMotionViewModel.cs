@@ -141,7 +141,7 @@ namespace DalviRel.A.ViewModels
             for (int i = 0; i < motionRecordingHelper.MotionGUIDs.Count; i++)
             {
                 var sing = AddNewMotion();
-                var controller = sing.OnlineControllers.FirstOrDefault(controller1 => controller1.InstanceID == motionRecordingHelper.DeviceIDs[i]);
+                var controller = sing.OnlineControllers.FirstOrDefault(onlineController => onlineController.InstanceID == motionRecordingHelper.DeviceIDs[i]);
                 if (controller != null)
                 {
                     sing.SelectedController = controller;
